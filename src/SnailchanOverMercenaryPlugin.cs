@@ -7,7 +7,6 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using BepInEx.Logging;
-using BepInEx.Configuration;
 using RoR2;
 using MonoMod.RuntimeDetour;
 using MonoMod.RuntimeDetour.HookGen;
