@@ -53,7 +53,7 @@ public static class Host
                 Console.WriteLine($"  {replacement.renderer.gameObject.name}: mesh {replacement.mesh.name}");
             }
         }
-        foreach (var languageName in new[] { "en", "de", "jp", "fr" })
+        foreach (var languageName in new[] { "en", "de", "ja", "fr" })
         {
             Console.WriteLine($"{languageName}: {SkinName(languageName)}");
         }

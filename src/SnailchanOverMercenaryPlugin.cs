@@ -73,7 +73,7 @@ namespace SnailchanOverMercenary
 
             self.SetStringByToken("RALDEVAN_SKIN_SKINMODDEF_NAME", "Snail-Chan");
 
-            // English is always set first. Only "de" and "jp" override it, so any other language
+            // English is always set first. Only "de" and "ja" override it, so any other language
             // shows the English name.
             switch (self.name.ToLower())
             {
@@ -81,7 +81,7 @@ namespace SnailchanOverMercenary
                     self.SetStringByToken("RALDEVAN_SKIN_SKINMODDEF_NAME", "Schnekchen");
                     break;
 
-                case "jp":
+                case "ja":
                     self.SetStringByToken("RALDEVAN_SKIN_SKINMODDEF_NAME", "巻き貝ちゃん");
                     break;
             }

@@ -63,7 +63,7 @@ public class PluginTests
     {
         Run(Host.MakeMercBody());
         Assert.Equal("Schnekchen", Host.SkinName("DE"));
-        Assert.Equal("巻き貝ちゃん", Host.SkinName("jp"));
+        Assert.Equal("巻き貝ちゃん", Host.SkinName("ja"));
         Assert.Equal("Snail-Chan", Host.SkinName("fr"));
     }
 
