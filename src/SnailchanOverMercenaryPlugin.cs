@@ -120,16 +120,16 @@ namespace SnailchanOverMercenary
                     return;
                 }
 
-                var skinController = targetBody.GetComponent<ModelLocator>();
-                if (!skinController)
+                var modelLocator = targetBody.GetComponent<ModelLocator>();
+                if (!modelLocator)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{targetBodyName}\" because it doesn't have \"ModelLocator\" component");
                     return;
                 }
 
-                var model = skinController.modelTransform.gameObject;
-                var characterModel = model ? model.GetComponent<ModelSkinController>() : null;
-                if (!characterModel)
+                var model = modelLocator.modelTransform.gameObject;
+                var modelSkinController = model ? model.GetComponent<ModelSkinController>() : null;
+                if (!modelSkinController)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{targetBodyName}\" because it doesn't have \"ModelSkinController\" component");
                     return;
@@ -158,7 +158,7 @@ namespace SnailchanOverMercenary
                 {
                     skin.baseSkins = new[]
                     {
-                        characterModel.skins[0]
+                        modelSkinController.skins[0]
                     };
                 }
                 catch (Exception exception)
@@ -231,14 +231,14 @@ namespace SnailchanOverMercenary
                 TryCatchThrow("Projectile Ghost Replacements", () => skin.projectileGhostReplacements = Array.Empty<SkinDef.ProjectileGhostReplacement>());
 
                 // add skin
-                Array.Resize(ref characterModel.skins, characterModel.skins.Length + 1);
+                Array.Resize(ref modelSkinController.skins, modelSkinController.skins.Length + 1);
                 // The new skin goes last, so the indices of the skins that were already there do
                 // not change.
-                characterModel.skins[characterModel.skins.Length - 1] = skin;
+                modelSkinController.skins[modelSkinController.skins.Length - 1] = skin;
                 // BodyCatalog keeps its own skin array for each body. Array.Resize created a new
                 // array, so the catalog entry has to point at it too or the catalog would not list
                 // the new skin.
-                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(targetBody)] = characterModel.skins;
+                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(targetBody)] = modelSkinController.skins;
             }
             catch (FieldException exception)
             {
